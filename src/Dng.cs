@@ -93,12 +93,12 @@ namespace fps1000
             EmitWord(TIFFTAG_MAKE);
             EmitWord(TIFFTAGTYPE_ASCII);
             // Count includes the terminating NUL written by EmitString.
-            EmitLong(9);
+            EmitLong(20);
             int make_offset_offset = _emitIndex;
             EmitLong(/* to be filled, offset of make string */ 0);
             EmitWord(TIFFTAG_MODEL);
             EmitWord(TIFFTAGTYPE_ASCII);
-            EmitLong(26);
+            EmitLong(28);
             int model_offset_offset = _emitIndex;
             EmitLong(/* to be filled, offset of model string */ 0);
             EmitWord(TIFFTAG_STRIPOFFSETS);
@@ -133,7 +133,7 @@ namespace fps1000
             EmitByte(0);
             EmitWord(DNG_TAG_UNIQUE_CAMERA_MODEL);
             EmitWord(TIFFTAGTYPE_ASCII);
-            EmitLong(26);
+            EmitLong(28);
             int unique_camera_model_offset = _emitIndex;
             EmitLong(/* to be filled, offset of unique camera model string */ 0);
             EmitWord(TIFFTAG_COLORMATRIX1);
@@ -181,9 +181,9 @@ namespace fps1000
             EmitWord(TIFFTAG_CFAPATTERN);
             EmitWord(TIFFTAGTYPE_BYTE);
             EmitLong(4);
-            // Four CFA bytes held inline. The low byte comes first, so the pattern reads 0,0,1,2
+            // Four CFA bytes held inline. The low byte comes first, so the pattern reads 0,1,1,2
             // row by row.
-            EmitLong(0x2010000);
+            EmitLong(0x2010100);
             // The first zero terminates this IFD's chain. The second only pads the data.
             EmitLong(0);
             EmitLong(0);
@@ -247,7 +247,7 @@ namespace fps1000
             EmitLongAt(strip_bytecounts_offset, _emitIndex);
             for (int i = 0; i < height; i++)
                 {
-                EmitLong(width);
+                EmitLong(2 * width);
                 }
             AlignData(4);
 
