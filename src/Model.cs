@@ -115,10 +115,12 @@ namespace fps1000
 
 			_usbThread = new Thread(UsbReceiveThread);
 			_usbThread.Priority = ThreadPriority.Highest;
+			_usbThread.IsBackground = true;
 			_usbThread.Start();
 
 			_renderThread = new Thread(FrameBufferRenderThread);
 			_renderThread.Priority = ThreadPriority.Highest;
+			_renderThread.IsBackground = true;
 			_renderThread.Start();			
 		}
 
