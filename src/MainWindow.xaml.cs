@@ -53,13 +53,13 @@ namespace fps1000
             var rb = sender as RadioButton;
             if (rb != null)
             {
-                // A radio button's label is read as the ISO; labels that are not whole numbers
-                // leave Iso unchanged.
+                // A radio button's label is read as the ISO and sent to the camera; labels that are
+                // not whole numbers leave the ISO unchanged.
                 var content = rb.Content.ToString();
                 int iso = 0;
                 if(int.TryParse(content, out iso))
                 {
-                    ViewModel.Iso = iso;
+                    ViewModel.ISO = iso.ToString();
                 }
             }
         }
