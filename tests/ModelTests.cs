@@ -190,6 +190,10 @@ namespace fps1000
 			model.SetCurrentFrame(800);
 			Assert.Equal(new[] { (110, 800) }, Sent());
 			Assert.Equal(800, model.CurrentFrame);
+			// Playback resumes from the frame sought.
+			model.OnPlay();
+			NextFrame();
+			Assert.InRange(model.CurrentFrame, 801, 900);
 		}
 
 		/// <summary>
