@@ -109,7 +109,7 @@ namespace fps1000
 			_saveBuffer2 = new byte[2 * MAX_HEIGHT * MAX_WIDTH];
 			CreateDNGSaveBuffer();
 
-			// The camera starts in live view, so the slow playback delay is set here; OnSave
+			// The camera starts in live view, so the slow playback delay is set here; a save
 			// switches to the short delay.
 			SendCommand(COMMAND_SET_PLAYBACK_DELAY, PLAYBACK_DELAY_PLAY);
 
@@ -350,7 +350,6 @@ namespace fps1000
 			{
 				_receivedFrame.WaitOne();
 
-				int startY = 0;
 				_renderFrameBuffer = _renderBufferId == 0 ? _frameBuffer1 : _frameBuffer2;
 				_renderSaveBuffer = _renderBufferId == 0 ? _saveBuffer1 : _saveBuffer2;
 
@@ -371,7 +370,7 @@ namespace fps1000
 				if (Mode != Mode.Save)
 					filename = string.Empty;
 
-				BufferAvailable(_renderFrameBuffer, startY, offsetLine, _height, this.SaveFormat, filename);
+				BufferAvailable(_renderFrameBuffer, _saveFrame, offsetLine, _height, this.SaveFormat, filename);
 				// Flipped here in step with the receive thread's flip, which keeps the two threads
 				// on opposite buffers.
 				_renderBufferId = 1 - _renderBufferId;
@@ -821,7 +820,16 @@ namespace fps1000
 		void SaveToDNGFile(byte[] saveBuffer, int frame)
 		{
 			string filename = string.Format(@"{0}\{1}.dng", _savePath, frame.ToString("00000000"));
-			using (FileStream fs = new FileStream(filename, FileMode.Create))
+			// A folder that is missing or can't be written leaves the stream null.
+			FileStream stream = null;
+			try
+			{
+				stream = new FileStream(filename, FileMode.Create);
+			}
+			catch
+			{
+			}
+			using (FileStream fs = stream)
 			{
 				if (fs == null)
 				{
@@ -847,10 +855,10 @@ namespace fps1000
 					int cutIn = CutIn;
 					OnCutIn(CutIn);
 					OnCutOut(CutOut);
-					SendCommand(COMMAND_SET_PLAYBACK_DELAY, PLAYBACK_DELAY_SAVE);
+					SendCommand(COMMAND_SET_PLAYBACK_DELAY, play ? PLAYBACK_DELAY_PLAY : PLAYBACK_DELAY_SAVE);
 					SendCommand(COMMAND_SAVE, 0);
-					// The same start sequence serves both play and save; only the resulting mode
-					// differs.
+					// The same start sequence serves both play and save; only the playback delay and
+					// the resulting mode differ.
 					Mode = play ? Mode.Play : Mode.Save;
 					break;
 				case Mode.Play:

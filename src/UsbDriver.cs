@@ -18,6 +18,8 @@ namespace fps1000
 		List<int> addresses = new List<int>();
 		int[] _buffer = new int[10000];
 		object _lock = new object();
+		// Kept for the whole read, so that WaitUsbReceived waits for the read that ReadAsync began.
+		NativeOverlapped _overlapped;
 
 		public UsbDriver()
 		{
@@ -45,9 +47,9 @@ namespace fps1000
 			byte p2 = (byte)((parameter >> 16) & 0xff);
 			byte[] cmdBuffer = { command, p0, p1, p2 };
 
-			_ftd.WritePipe(2, cmdBuffer, 4, ref written);
+			FTDI.FT_STATUS status = _ftd.WritePipe(2, cmdBuffer, 4, ref written);
 
-			return true;
+			return status == FTDI.FT_STATUS.FT_OK && written == 4;
 		}
 
 		public int[] ReadBuffer { get { return _buffer; } }
@@ -97,7 +99,7 @@ namespace fps1000
 			_isStreaming = enable;
 
 			if (enable)
-				_ftd.SetStreamPipe(0x82, (uint)(width * bytesPerPixel));
+				_ftd.SetStreamPipe(0x82, (uint)(width * bytesPerPixel) + 12);
 			else
 				_ftd.ClearStreamPipe(0x82);
 		}
@@ -108,8 +110,9 @@ namespace fps1000
 				return 0;
 
 			uint received = 0;
-			NativeOverlapped overlapped = new NativeOverlapped();
-			_ftd.ReadPipeAsync(0x82, buffer, (uint)(width * bytesPerPixel) + 12, ref received, ref overlapped);
+			_ftd.ReadPipeAsync(0x82, buffer, (uint)(width * bytesPerPixel) + 12, ref received, ref _overlapped);
+			// The header holds the line index only once the transfer has arrived.
+			WaitUsbReceived();
 
 			int line = ((int)buffer[4] + ((int)buffer[5] << 8)) & 0xfff;
 
@@ -119,8 +122,7 @@ namespace fps1000
 		public void WaitUsbReceived()
 		{
 			uint read = 0;
-			NativeOverlapped overlapped = new NativeOverlapped();
-			_ftd.WaitAsync(ref overlapped, ref read, true);
+			_ftd.WaitAsync(ref _overlapped, ref read, true);
 		}
 	}
 }

@@ -141,7 +141,8 @@ namespace fps1000
 			var model = Start(Ramp);
 
 			model.OnPlay();
-			Assert.Equal(new[] { (112, 1), (114, 120000), (220, 10), (104, 0) }, Sent());
+			// Playback takes the slow delay; a save takes the short one.
+			Assert.Equal(new[] { (112, 1), (114, 120000), (220, 4000), (104, 0) }, Sent());
 			Assert.Equal(Mode.Play, model.Mode);
 			NextFrame();
 			Assert.True(model.CurrentFrame > model.CutIn);
@@ -218,6 +219,7 @@ namespace fps1000
 			string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 			string folder = Path.Combine(root, "frames");
 			var names = new List<string>();
+			var frames = new List<int>();
 			var saved = new ManualResetEventSlim();
 			// The second frame stops the save, after the first frame's file is written.
 			model.BufferAvailable += (buffer, frame, startLine, height, format, filename) =>
@@ -225,6 +227,7 @@ namespace fps1000
 				if (filename == string.Empty || saved.IsSet)
 					return;
 				names.Add(filename);
+				frames.Add(frame);
 				if (names.Count == 2)
 				{
 					model.OnStop();
@@ -240,8 +243,9 @@ namespace fps1000
 				Assert.Equal(new[] { (100, 0), (112, 1), (114, 120000), (220, 10), (104, 0) }, Sent().Take(5));
 				Assert.True(saved.Wait(10000), "no frame was saved");
 
-				// The program joins folder and name with a backslash, as on Windows.
-				Assert.StartsWith(folder + @"\", names[0]);
+				// The program joins folder and name with a backslash, as on Windows. The name is the
+				// frame number handed to listeners.
+				Assert.Equal(folder + @"\" + frames[0].ToString("00000000"), names[0]);
 				string[] files = Directory.GetFiles(root, "*.dng");
 				Assert.Equal(new[] { names[0] + ".dng" }, files);
 				byte[] file = File.ReadAllBytes(files[0]);
@@ -263,6 +267,10 @@ namespace fps1000
 				Assert.Equal(2 * 1280, BitConverter.ToInt32(file, raw[0x117].Value));
 				// Red, green, green, blue, as live view shows the sites.
 				Assert.Equal(new byte[] { 0, 1, 1, 2 }, BitConverter.GetBytes(raw[0x828e].Value));
+
+				// A folder that can't be written ends the save as Stop does.
+				model.OnSave(Path.Combine(root, "missing", "frames"));
+				Assert.True(SpinWait.SpinUntil(() => model.Mode == Mode.LiveView, 10000), "the save did not stop");
 			}
 			finally
 			{
