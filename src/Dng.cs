@@ -116,7 +116,7 @@ namespace fps1000
             EmitLong(height);
             int strip_bytecounts_offset = _emitIndex;
             EmitLong(/* to be filled, bytecount of each row of the image */ 0);
-            EmitFieldS(TIFFTAG_PLANARCONFIG, 1);
+            EmitFieldS(TIFFTAG_PLANARCONFIG, PLANARCONFIG_CONTIG);
             EmitWord(TIFFTAG_SUBIFD);
             EmitWord(TIFFTAGTYPE_IFD);
             EmitLong(1);

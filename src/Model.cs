@@ -228,7 +228,7 @@ namespace fps1000
 			MaxFrames = MAX_FRAMES * (1280 / width) * (720 / height);
 			// Width goes in the low 12 bits and height from bit 12. For example, 1280 + (720 <<
 			// 12) = 2950400. UsbDriver sends only 24 bits, so a height must fit in 12 bits.
-			SendCommand(202, width + (height << 12));
+			SendCommand(COMMAND_SET_RESOLUTION, width + (height << 12));
 			OnModelChanged();
 		}
 
