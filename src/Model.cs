@@ -631,27 +631,27 @@ namespace fps1000
 				int s5 = source[spos++];
 
 				int s6 = source[spos++];
-				byte s9 = source[spos++];
-
 				int s7 = source[spos++];
+
 				int s8 = source[spos++];
+				int s9 = source[spos++];
 
 				int s10 = source[spos++];
 				int s11 = source[spos++];
 
 				// Each sample is a high byte shifted left 4 with a low nibble from a shared byte.
 				// For example, 0xAB with nibble 0x5 gives 0xAB5.
-				short d0 = (short)((s0 << 4) | (s7 & 0xf));
-				short d1 = (short)((s1 << 4) | ((s7 >> 4) & 0xf));
+				short d0 = (short)((s0 << 4) | (s8 & 0xf));
+				short d1 = (short)((s1 << 4) | ((s8 >> 4) & 0xf));
 
-				short d2 = (short)((s2 << 4) | (s8 & 0xf));
-				short d3 = (short)((s3 << 4) | ((s8 >> 4) & 0xf));
+				short d2 = (short)((s2 << 4) | (s9 & 0xf));
+				short d3 = (short)((s3 << 4) | ((s9 >> 4) & 0xf));
 
 				short d4 = (short)((s4 << 4) | (s10 & 0xf));
 				short d5 = (short)((s5 << 4) | ((s10 >> 4) & 0xf));
 
 				short d6 = (short)((s6 << 4) | (s11 & 0xf));
-				short d7 = (short)((s9 << 4) | ((s11 >> 4) & 0xf));
+				short d7 = (short)((s7 << 4) | ((s11 >> 4) & 0xf));
 
 				dest[dpos++] = (byte)(d2 & 0xff);
 				dest[dpos++] = (byte)(d2 >> 8);
@@ -695,24 +695,24 @@ namespace fps1000
 				int s1 = source[spos++];
 				int s2 = source[spos++];
 
-				byte s3 = source[spos++];
+				int s3 = source[spos++];
 				int s4 = source[spos++];
 				int s5 = source[spos++];
 
 				int s6 = source[spos++];
+				int s7 = source[spos++];
+
+				int s8 = source[spos++];
+				int s9 = source[spos++];
+
+				int s10 = source[spos++];
 				int s11 = source[spos++];
 
-				int s7 = source[spos++];
-				int s8 = source[spos++];
+				short d0 = (short)((s0 << 4) | (s8 & 0xf));
+				short d1 = (short)((s1 << 4) | ((s8 >> 4) & 0xf));
 
-				byte s9 = source[spos++];
-				int s10 = source[spos++];
-
-				short d0 = (short)((s0 << 4) | (s7 & 0xf));
-				short d1 = (short)((s1 << 4) | ((s7 >> 4) & 0xf));
-
-				short d2 = (short)((s2 << 4) | (s8 & 0xf));
-				short d3 = (short)((s3 << 4) | ((s8 >> 4) & 0xf));
+				short d2 = (short)((s2 << 4) | (s9 & 0xf));
+				short d3 = (short)((s3 << 4) | ((s9 >> 4) & 0xf));
 
 				dest[dpos++] = (byte)(d2 & 0xff);
 				dest[dpos++] = (byte)(d2 >> 8);
