@@ -494,7 +494,7 @@ namespace fps1000
 			{
 				int lvalue2 = GetValue(saveBuffer, row, col - 1);
 				int glvalue = GetValue(saveBuffer, row, col);
-				int dsvalue2 = GetValue(saveBuffer, row - 1, col - 1);
+				int upvalue2 = GetValue(saveBuffer, row - 1, col - 1);
 				int dovalue2 = GetValue(saveBuffer, row + 1, col - 1);
 
 				for (int x = 1; x < mc1; x++)
@@ -516,14 +516,14 @@ namespace fps1000
 					else
 					{
 						int rvalue2 = GetValue(saveBuffer, row, x + 1);
-						int uvalue2 = GetValue(saveBuffer, row + 1, x + 1);
-						int dsvalue = GetValue(saveBuffer, row - 1, x + 1);
+						int dnvalue2 = GetValue(saveBuffer, row + 1, x + 1);
+						int upvalue = GetValue(saveBuffer, row - 1, x + 1);
 						gvalue = (lvalue2 + rvalue2) / 2;
-						bvalue = (dsvalue2 + dsvalue + dovalue2 + uvalue2) / 4;
+						bvalue = (upvalue2 + upvalue + dovalue2 + dnvalue2) / 4;
 						rvalue1 = GetValue(saveBuffer, row, x);
 						lvalue2 = rvalue2;
-						dovalue2 = uvalue2;
-						dsvalue2 = dsvalue;
+						dovalue2 = dnvalue2;
+						upvalue2 = upvalue;
 					}
 
 
