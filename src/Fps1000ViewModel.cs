@@ -79,11 +79,11 @@ namespace fps1000
 
             // Invoke blocks the model's thread until the UI has handled the frame, which throttles
             // delivery to the rate of the display.
-            _model.BufferAvailable += (displayBuffer, frame, full, line, format, name) =>
+            _model.BufferAvailable += (displayBuffer, frame, startLine, height, format, name) =>
                 {
                 _dispatcher.Invoke(() =>
                     {
-                    BufferAvailable(displayBuffer, frame, full, line, format, name);
+                    BufferAvailable(displayBuffer, frame, startLine, height, format, name);
                     });
                 };
 
