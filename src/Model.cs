@@ -319,10 +319,9 @@ namespace fps1000
 					if (line == _height / 2 - 1)
 					{
 						IncrementFrameNumber();
-						var frame = _usb.Frame;
-						// The hardware frame number is overwritten; the displayed number comes
-						// from the model's own count.
-						frame = CurrentFrame;
+						// The frame number comes from the model's own count, not from the camera's
+						// header.
+						var frame = CurrentFrame;
 						_renderedFrame.WaitOne();
 
 						_saveFrame = frame;
@@ -595,9 +594,6 @@ namespace fps1000
 			int spos = 12;
 			int dpos = 0;
 
-			int width = VIDEO_TRANSFER_LINE_WIDTH;
-			int bpp = BYTES_PER_PIXEL;
-
 			for (int i = 0; i < VIDEO_TRANSFER_LINE_WIDTH / 2; i++)
 			{
 				Buffer.BlockCopy(source, spos, dest, address * VIDEO_TRANSFER_LINE_WIDTH * BYTES_PER_PIXEL + dpos, 2 * BYTES_PER_PIXEL);
@@ -852,7 +848,6 @@ namespace fps1000
 			switch (_mode)
 			{
 				case Mode.LiveView:
-					int cutIn = CutIn;
 					OnCutIn(CutIn);
 					OnCutOut(CutOut);
 					SendCommand(COMMAND_SET_PLAYBACK_DELAY, play ? PLAYBACK_DELAY_PLAY : PLAYBACK_DELAY_SAVE);

@@ -72,15 +72,14 @@ namespace fps1000
 
 			// The header holds a 12-bit line index in bytes 4 and 5, and a frame counter is spread
 			// over bytes 6 to 11.
-			int line = ((int)buffer[4] + ((int)buffer[5] << 8)) & 0xfff;
-			int zero = buffer[6];
-			int frame = ((int)buffer[6] + ((int)buffer[7] << 8)) & 0xfff0;
-			int frame2 = ((int)buffer[8] + ((int)buffer[9] << 8)) & 0xfff;
-			int frame3 = ((int)buffer[10] + ((int)buffer[11] << 8)) & 0xfff;
+			int line = (buffer[4] + (buffer[5] << 8)) & 0xfff;
+			int frame = (buffer[6] + (buffer[7] << 8)) & 0xfff0;
+			int frame2 = (buffer[8] + (buffer[9] << 8)) & 0xfff;
+			int frame3 = (buffer[10] + (buffer[11] << 8)) & 0xfff;
 
-			int frame4 = (frame >> 4) + (frame2 << 8) + (frame3 << 20);
+			int counter = (frame >> 4) + (frame2 << 8) + (frame3 << 20);
 			// The counter is divided by 720 to give a frame number.
-			Frame = frame4 / 720;
+			Frame = counter / 720;
 
 			return line;
 		}
@@ -114,7 +113,7 @@ namespace fps1000
 			// The header holds the line index only once the transfer has arrived.
 			WaitUsbReceived();
 
-			int line = ((int)buffer[4] + ((int)buffer[5] << 8)) & 0xfff;
+			int line = (buffer[4] + (buffer[5] << 8)) & 0xfff;
 
 			return line;
 		}
